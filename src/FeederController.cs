@@ -103,7 +103,7 @@ namespace FeederAnalysis.Controllers
 
         string GetConnectionString()
         {
-            string curFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+            string curFile = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 
             // 拼組完整檔名
             string filename = Path.Combine(curFile, "config.xml");
@@ -367,8 +367,6 @@ namespace FeederAnalysis.Controllers
                         string coordinate_f = dvList[j].from.tpclid;
                         string coordinate_t = dvList[j].to.tpclid;
 
-                        int oid = edges[j].ufid;
-
                         List<Record> from = fp.GetRecords($@" 
                         select loopid from public.switch where ufid = {coordinateId_f}
                         ");
@@ -405,6 +403,7 @@ namespace FeederAnalysis.Controllers
                             {
                                 int CableType = dvList[j].edges[k].cabtype;//地下線或是架空線
                                 int Coredwire = dvList[j].edges[k].ohug;//單芯或是多芯
+                                int oid = dvList[j].edges[k].ufid;
                                                                         //clfeeder
 
                                 //開讀取 edgelength
