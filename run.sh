@@ -19,7 +19,7 @@ install_packages() {
 database() {
     local version cluster
     read -r version cluster _ < <(pg_lsclusters -h | head -n 1)
-    pg_ctlcluster "$version" "$cluster" start 2>/dev/null || true
+    pg_ctlcluster "$version" "$cluster" start >/dev/null 2>&1 || true
     su postgres -c "psql -q -v ON_ERROR_STOP=1" <<SQL
 do \$\$ begin
     if not exists (select from pg_roles where rolname = 'feeder') then
