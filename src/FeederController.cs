@@ -403,10 +403,10 @@ namespace FeederAnalysis.Controllers
                             {
                                 int CableType = dvList[j].edges[k].cabtype;//地下線或是架空線
                                 int Coredwire = dvList[j].edges[k].ohug;//單芯或是多芯
-                                int oid = dvList[j].edges[k].ufid;
                                                                         //clfeeder
 
                                 //開讀取 edgelength
+                                int oid = dvList[j].edges[k].ufid;
 
                                 if (CableType == 0 && Coredwire == 0)
                                 {
