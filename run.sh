@@ -65,7 +65,9 @@ http {
 CONF
     nginx -e stderr -p "$PWD/obj/host" -c "$PWD/obj/host/nginx.conf" &
     trap 'kill $(jobs -p) 2>/dev/null' EXIT
-    fastcgi-mono-server4 /applications=/:"$PWD"/ /socket=tcp:127.0.0.1:9123
+    root=$PWD
+    cd obj/host # the working folder, where FeederEstimation writes its files
+    fastcgi-mono-server4 /applications=/:"$root"/ /socket=tcp:127.0.0.1:9123
     ;;
 *)
     echo "usage: $0 test|start" >&2

@@ -21,7 +21,7 @@ namespace FeederAnalysis.Controllers
             var appUrl = HttpRuntime.AppDomainAppVirtualPath;
 
             if (appUrl != "/")
-                appUrl = "/" + appUrl;
+                appUrl = appUrl + "/";
 
             var baseUrl = string.Format("{0}://{1}{2}", request.Url.Scheme, request.Url.Authority, appUrl);
 
@@ -714,21 +714,21 @@ namespace FeederAnalysis.Controllers
 
                     double sumOfMonitoring = Math.Round(loadMonitoringBegin - loadMonitoringEnd, 2);
 
-                    for (int t = 0; t < switchPairs2[i].switches.Count; t++)
+                    for (int t = 0; t < switchPairs2[i].transformers.Count; t++)
                     {
-                        var switchId = switchPairs2[i].switches[t].ufid;
-                        var switchTpcLid = switchPairs2[i].switches[t].tpclid;
+                        var sxfmrId = switchPairs2[i].transformers[t].ufid;
+                        var switchTpcLid = switchPairs2[i].transformers[t].tpclid;
 
                         //先找到開關迴路
                         List<Record> switch_loopIdSerch = fp.GetRecords
                   ($@"
-                select loopid from public.switch where ufid = {switchId}
+                select loopid from public.switch where ufid = {subTranFTUId}
               ");
                         Record switchLoopIdInfo = switch_loopIdSerch[0];
                         string switchLoopId = switchLoopIdInfo.values[0].ToString();
 
                         List<int> deviceIdConverToList = new List<int>();
-                        deviceIdConverToList.Add(switchId);
+                        deviceIdConverToList.AddRange(switchPairs2[i].transformers.Select(x => x.ufid));
 
                         var deviceIdConverToListNum = String.Join(",", deviceIdConverToList);
                         //將List內的int以逗號分隔，輸出成string
@@ -752,7 +752,7 @@ namespace FeederAnalysis.Controllers
                         double sxfmrcapacitySum = sxfmrcapacity1Sum + sxfmrcapacity2Sum + sxfmrcapacity3Sum;
 
                         List<Record> sxfmrInfo = fp.GetRecords(
-                    $@"select ufid,sxfmrcapacity1,sxfmrcapacity2,sxfmrcapacity3,phase1,phase2,phase3 from public.sxfmr where ufid = {switchId}");
+                    $@"select ufid,sxfmrcapacity1,sxfmrcapacity2,sxfmrcapacity3,phase1,phase2,phase3 from public.sxfmr where ufid = {sxfmrId}");
 
                         if ((sxfmrInfo.Count) != 0)
                         {
@@ -775,12 +775,12 @@ namespace FeederAnalysis.Controllers
                                 double realLoad1 = Math.Round((sxfmrcapacity1 / sxfmrcapacitySum) * sumOfMonitoring, 2);
                                 CircuitServiceLoad = CircuitServiceLoad + "New Load." + switchTpcLid + "-" + switchLoopId + "." + phaseOneRms + " Bus1=" + switchTpcLid + "-" + switchLoopId + "." + phaseOneRms + " Phases=1 kW=" + realLoad1.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
                             }
-                            else if (phaseTwo != "無")
+                            if (phaseTwo != "無")
                             {
                                 double realLoad2 = Math.Round((sxfmrcapacity2 / sxfmrcapacitySum) * sumOfMonitoring, 2);
                                 CircuitServiceLoad = CircuitServiceLoad + "New Load." + switchTpcLid + "-" + switchLoopId + "." + phaseTwoRms + " Bus1=" + switchTpcLid + "-" + switchLoopId + "." + phaseTwoRms + " Phases=1 kW=" + realLoad2.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
                             }
-                            else if (phaseThree != "無")
+                            if (phaseThree != "無")
                             {
                                 double realLoad3 = Math.Round((sxfmrcapacity3 / sxfmrcapacitySum) * sumOfMonitoring, 2);
                                 CircuitServiceLoad = CircuitServiceLoad + "New Load." + switchTpcLid + "-" + switchLoopId + "." + phaseThreeRms + " Bus1=" + switchTpcLid + "-" + switchLoopId + "." + phaseThreeRms + " Phases=1 kW=" + realLoad3.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
@@ -812,23 +812,21 @@ namespace FeederAnalysis.Controllers
                     , {tsFSeData,RTData}
                 };
 
-                    if (Directory.Exists(@"D:\SE\"))
-                    {
-                        if ((!System.IO.File.Exists(@"D:\SE\SE.txt")) || (!System.IO.File.Exists(@"D:\SE\RT_Data.txt")))
-                        {
-                            for (int i = 0; i < fileArrays.GetLength(0); i++)
-                            {
-                                FileInfo file = new FileInfo(fileArrays[i, 0]);
-                                //添加頭部已經篩選過想要的Data到TXT 
-                                var content = fileArrays[i, 1];
-                                saveFile(file, content);
-                            }
-                        }
-                    }
-                    else
+                    if (!Directory.Exists(@"D:\SE\"))
                     {
                         Directory.CreateDirectory(@"D:\SE\");
                         //如果路徑不存在就在D槽生成路徑
+                    }
+                    if ((!System.IO.File.Exists(@"D:\SE\SE.txt")) || (!System.IO.File.Exists(@"D:\SE\RT_Data.txt")))
+                    {
+                        for (int i = 0; i < fileArrays.GetLength(0); i++)
+                        {
+                            FileInfo file = new FileInfo(fileArrays[i, 0]);
+                            //添加頭部已經篩選過想要的Data到TXT 
+                            var content = fileArrays[i, 1];
+                            saveFile(file, content);
+                        }
+                        checkSE = 1;
                     }
                 }
                 catch (Exception)
@@ -844,10 +842,10 @@ namespace FeederAnalysis.Controllers
         //儲存txt檔案
         public void saveFile(FileInfo file, string content)
         {
-            using (StreamWriter sw = file.CreateText())
+            using (StreamWriter sw = new StreamWriter(file.FullName, false, Encoding.GetEncoding("big5")))
             {
 
-                sw.WriteLine(content, Encoding.GetEncoding("big5"));
+                sw.WriteLine(content);
             }
         }
 
@@ -1061,6 +1059,7 @@ namespace FeederAnalysis.Controllers
                 {
                     dv = fp.Process(start_ufid, ends, 2, feeders, true, false);
 
+                    ends = ends ?? new int[0];
                     int[] ends2 = new int[ends.Length + 1];
                     for (int i = 0; i < ends.Length; i++)
                         ends2[i] = ends[i];

@@ -78,6 +78,7 @@ namespace FeederAnalysis.Tests
             Assert.Equal(new[] { "0:1", "1:2" }, section.statistics.Select(r => r.values[0] + ":" + r.values[1]));
 
             Assert.Equal(new[] { 102, 103, 104, 105 }, Ufids(TopoByUFID(105, "102;", 2).dv_list).OrderBy(u => u));
+            Assert.Equal(new[] { 100, 101, 102, 103, 104, 105 }, Ufids(TopoByUFID(105, null, 2).dv_list).OrderBy(u => u));
         }
 
         [Fact]
@@ -95,24 +96,31 @@ namespace FeederAnalysis.Tests
             Assert.Equal(new object[] { "P2:1", "P3:0" }, records.Select(r => r.values[2] + ":" + r.values[22]));
         }
 
-        [Fact]
-        public void FeederEstimationWritesTheScriptAndTheMeasurements()
+        static string Estimate(string feeder_code)
         {
             foreach (string file in new[] { @"D:\SE\SE.txt", @"D:\SE\RT_Data.txt" })
                 File.Delete(file);
             if (Directory.Exists(@"D:\SE\"))
                 Directory.Delete(@"D:\SE\");
 
-            new FeederController().FeederEstimation("X");
-            Assert.False(File.Exists(@"D:\SE\SE.txt"));
-            new FeederController().FeederEstimation("X");
+            new FeederController().FeederEstimation(feeder_code);
+            return File.ReadAllText(@"D:\SE\SE.txt");
+        }
 
-            string se = File.ReadAllText(@"D:\SE\SE.txt");
+        [Fact]
+        public void FeederEstimationWritesTheScriptAndTheMeasurements()
+        {
+            string se = Estimate("X");
             Assert.Contains("Voltagebases=[11.4]\r\nbasekv=11.4 pu=1.009 phases=3 bus1=X", se);
             Assert.Contains("New Line.X-1 Phases=3 Bus1=X-1.1.2.3 Bus2=P1-1.1.2.3 r0=0.2982 x0=0.2973 r1=0.1927 x1=0.0959\r\n", se);
             Assert.Contains("New Line.P2-2-1 Phases=3 Bus1=P2-2.1.2.3 Bus2=P3-3.1.2.3 r0=0.1289 x0=0.3632 r1=0.0468 x1=0.124\r\n", se);
             Assert.Equal("X,1.009,1.009,1.009,100,110,120\r\nP1-1,1,0.99,1.01,100,110,120\r\nP2-2,0.98,1,0.97,60,70,80\r\n\n",
                 File.ReadAllText(@"D:\SE\RT_Data.txt"));
+
+            // each phase of the line transformer between Y's FTUs 202 and 207 carries its share of the load
+            se = Estimate("Y");
+            Assert.Contains("\r\nNew Load.T206-5.1 Bus1=T206-5.1 Phases=1 kW=710.83 kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n" +
+                "New Load.T206-5.2 Bus1=T206-5.2 Phases=1 kW=473.89 kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n\r\ncalcv", se);
         }
 
         [Fact]
