@@ -173,47 +173,47 @@ namespace FeederAnalysis.Controllers
         public String TableFromFSC(int fsc)
         {
             String tableName = "";
-            if (fsc == 101)
+            if (fsc == (int)FSC.BUS_BAR)
             {
                 tableName = "busbar";
             }
-            else if (fsc == 102)
+            else if (fsc == (int)FSC.CAPACITOR)
             {
                 tableName = "capacitor";
             }
-            else if (fsc == 107)
+            else if (fsc == (int)FSC.HIGH_CUSTOMER)
             {
                 tableName = "hicustomer";
             }
-            else if (fsc == 108)
+            else if (fsc == (int)FSC.BREAKER)
             {
                 tableName = "breaker";
             }
-            else if (fsc == 110)
+            else if (fsc == (int)FSC.DIST_ENERGY)
             {
                 tableName = "distributedenergy";
             }
-            else if (fsc == 114)
+            else if (fsc == (int)FSC.SWITCH)
             {
                 tableName = "switch";
             }
-            else if (fsc == 115)
+            else if (fsc == (int)FSC.S_TRANSFORMER)
             {
                 tableName = "sxfmr";
             }
-            else if (fsc == 118)
+            else if (fsc == (int)FSC.M_TRANSFORMER)
             {
                 tableName = "mxfmr";
             }
-            else if (fsc == 402)
+            else if (fsc == (int)FSC.SUBSTATION)
             {
                 tableName = "substation";
             }
-            else if (fsc == 407)
+            else if (fsc == (int)FSC.ELEC_POLE)
             {
                 tableName = "pole";
             }
-            else if (fsc == 411)
+            else if (fsc == (int)FSC.POWER_ROOM)
             {
                 tableName = "dsbnroom";
             }
