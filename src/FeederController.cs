@@ -336,14 +336,14 @@ namespace FeederAnalysis.Controllers
                 var basicSetting = $" phases={phases.ToString()} bus1={feeder_code} r0={rebfeeder.ToString()} x0={xebfeeder.ToString()} x1={xeb_pos_feeder.ToString()}";
                 var point = Voltagebases_kv + pu + basicSetting + "\r\n";
 
-                List<SwitchPair> distinctswithcPairs = switchPairs
+                List<SwitchPair> distinctSwitchPairs = switchPairs
                     .DistinctBy(p => p.from.ufid).ToList();
 
                 //找到開關主幹
                 string CircuitPhase = null;
-                for (int i = 0; i < distinctswithcPairs.Count; i++)
+                for (int i = 0; i < distinctSwitchPairs.Count; i++)
                 {
-                    var ufid = distinctswithcPairs[i].from.ufid;
+                    var ufid = distinctSwitchPairs[i].from.ufid;
                     var dvList = switchPairs
                         .Where(p => p.from.ufid == ufid)
                         .ToList();
@@ -717,25 +717,25 @@ namespace FeederAnalysis.Controllers
                     for (int t = 0; t < switchPairs2[i].transformers.Count; t++)
                     {
                         var sxfmrId = switchPairs2[i].transformers[t].ufid;
-                        var switchTpcLid = switchPairs2[i].transformers[t].tpclid;
+                        var sxfmrTpcLid = switchPairs2[i].transformers[t].tpclid;
 
                         //先找到開關迴路
-                        List<Record> switch_loopIdSerch = fp.GetRecords
+                        List<Record> switchLoopIdSearch = fp.GetRecords
                   ($@"
                 select loopid from public.switch where ufid = {subTranFTUId}
               ");
-                        Record switchLoopIdInfo = switch_loopIdSerch[0];
+                        Record switchLoopIdInfo = switchLoopIdSearch[0];
                         string switchLoopId = switchLoopIdInfo.values[0].ToString();
 
-                        List<int> deviceIdConverToList = new List<int>();
-                        deviceIdConverToList.AddRange(switchPairs2[i].transformers.Select(x => x.ufid));
+                        List<int> deviceIds = new List<int>();
+                        deviceIds.AddRange(switchPairs2[i].transformers.Select(x => x.ufid));
 
-                        var deviceIdConverToListNum = String.Join(",", deviceIdConverToList);
+                        var deviceIdText = String.Join(",", deviceIds);
                         //將List內的int以逗號分隔，輸出成string
 
 
                         List<Record> sxfmrInfos = fp.GetRecords(
-                  $@" select ufid,sxfmrcapacity1,sxfmrcapacity2,sxfmrcapacity3 from public.sxfmr where ufid in ({deviceIdConverToListNum})");
+                  $@" select ufid,sxfmrcapacity1,sxfmrcapacity2,sxfmrcapacity3 from public.sxfmr where ufid in ({deviceIdText})");
 
                         double sxfmrcapacity1Sum = 0;
                         double sxfmrcapacity2Sum = 0;
@@ -773,17 +773,17 @@ namespace FeederAnalysis.Controllers
                             if (phaseOne != "無")
                             {
                                 double realLoad1 = Math.Round((sxfmrcapacity1 / sxfmrcapacitySum) * sumOfMonitoring, 2);
-                                CircuitServiceLoad = CircuitServiceLoad + "New Load." + switchTpcLid + "-" + switchLoopId + "." + phaseOneRms + " Bus1=" + switchTpcLid + "-" + switchLoopId + "." + phaseOneRms + " Phases=1 kW=" + realLoad1.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
+                                CircuitServiceLoad = CircuitServiceLoad + "New Load." + sxfmrTpcLid + "-" + switchLoopId + "." + phaseOneRms + " Bus1=" + sxfmrTpcLid + "-" + switchLoopId + "." + phaseOneRms + " Phases=1 kW=" + realLoad1.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
                             }
                             if (phaseTwo != "無")
                             {
                                 double realLoad2 = Math.Round((sxfmrcapacity2 / sxfmrcapacitySum) * sumOfMonitoring, 2);
-                                CircuitServiceLoad = CircuitServiceLoad + "New Load." + switchTpcLid + "-" + switchLoopId + "." + phaseTwoRms + " Bus1=" + switchTpcLid + "-" + switchLoopId + "." + phaseTwoRms + " Phases=1 kW=" + realLoad2.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
+                                CircuitServiceLoad = CircuitServiceLoad + "New Load." + sxfmrTpcLid + "-" + switchLoopId + "." + phaseTwoRms + " Bus1=" + sxfmrTpcLid + "-" + switchLoopId + "." + phaseTwoRms + " Phases=1 kW=" + realLoad2.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
                             }
                             if (phaseThree != "無")
                             {
                                 double realLoad3 = Math.Round((sxfmrcapacity3 / sxfmrcapacitySum) * sumOfMonitoring, 2);
-                                CircuitServiceLoad = CircuitServiceLoad + "New Load." + switchTpcLid + "-" + switchLoopId + "." + phaseThreeRms + " Bus1=" + switchTpcLid + "-" + switchLoopId + "." + phaseThreeRms + " Phases=1 kW=" + realLoad3.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
+                                CircuitServiceLoad = CircuitServiceLoad + "New Load." + sxfmrTpcLid + "-" + switchLoopId + "." + phaseThreeRms + " Bus1=" + sxfmrTpcLid + "-" + switchLoopId + "." + phaseThreeRms + " Phases=1 kW=" + realLoad3.ToString() + " kvar=0 Vminpu=0.7 Vmaxpu=1.3\r\n";
                             }
                             //依負載相計算分配負載,單相負載代表檢查是否為0，為0不用加
 
@@ -799,9 +799,9 @@ namespace FeederAnalysis.Controllers
                 var cal4 = "Export Currents";
                 SE = initialInfo + point + CircuitPhase + CircuitServiceLoad + cal1 + "\r\n" + cal2 + "\r\n" + cal3 + "\r\n" + cal4;
 
-                var strOne = feeder_code + "," + pulist.ToString() + "," + pulist.ToString() + "," + pulist.ToString() + "," + R_phase.ToString() + "," + S_phase.ToString() + "," + T_phase.ToString() + "\r\n";
+                var feederPoint = feeder_code + "," + pulist.ToString() + "," + pulist.ToString() + "," + pulist.ToString() + "," + R_phase.ToString() + "," + S_phase.ToString() + "," + T_phase.ToString() + "\r\n";
 
-                RTData = strOne + FTU_DevicePointTotal;
+                RTData = feederPoint + FTU_DevicePointTotal;
                 connection.Close();
 
                 try
@@ -833,9 +833,9 @@ namespace FeederAnalysis.Controllers
                 {
                 }
 
-                var returnResultOne = (checkSE == 0) ? "正在進行其他估測演算中，請稍後。" : "估測作業進行中，請稍後。";
+                var returnResult = (checkSE == 0) ? "正在進行其他估測演算中，請稍後。" : "估測作業進行中，請稍後。";
 
-                return Content(returnResultOne);
+                return Content(returnResult);
             }
         }
 
@@ -1324,14 +1324,14 @@ namespace FeederAnalysis.Controllers
                             int rr_fsc = Convert.ToInt32(rr.values[0]);
                             int rr_ufid = Convert.ToInt32(rr.values[1]);
 
-                            bool bIsContinuousWing = false;
+                            bool bIsConnected = false;
                             for (int k = 0; k < device_list.Count; k++)
                             {
                                 Device dv = device_list[k];
                                 if (dv.fsc == rr_fsc && dv.ufid == rr_ufid &&
                                     dv.dir != 99)
                                 {
-                                    bIsContinuousWing = true;
+                                    bIsConnected = true;
                                     break;
                                 }
                             }
@@ -1351,7 +1351,7 @@ namespace FeederAnalysis.Controllers
                             }
 
 
-                            if (!bIsContinuousWing)
+                            if (!bIsConnected)
                             {
                                 ChangedDevice cdv = new ChangedDevice();
                                 cdv.fsc = rr_fsc;
