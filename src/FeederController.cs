@@ -261,7 +261,6 @@ namespace FeederAnalysis.Controllers
                 FeederProcess fp = new FeederProcess(connection);
 
                 int phases = 3; // 相數
-                int pulList = 3; //PU List 
                 double rebfeeder = 0.0001;  //r0
                 double xebfeeder = 0.0001;  //x0
                 double xeb_pos_feeder = 0.0001; //x1
@@ -487,7 +486,7 @@ namespace FeederAnalysis.Controllers
                         {
                             CircuitPhase = CircuitPhase + "New Line." +
                   feeder_code + "-1" + " Phases=" + phases.ToString() + " Bus1=" + feeder_code
-                  + "-1" + (bus) + " Bus2=" + coordinate_f + "-" + fromSwitchInfo + (bus)
+                  + "-1" + bus + " Bus2=" + coordinate_f + "-" + fromSwitchInfo + bus
                  + " r0=" + r0.ToString() + " x0=" + x0.ToString() + " r1=" + r1.ToString()
                  + " x1=" + x1.ToString() + "\r\n";
                         }
@@ -495,7 +494,7 @@ namespace FeederAnalysis.Controllers
                         {
                             CircuitPhase = CircuitPhase + "New Line." +
                   coordinate_f + "-" + fromSwitchInfo + "-" + edgeIndex.ToString() + " Phases=" + phases.ToString() + " Bus1=" + coordinate_f + "-" + fromSwitchInfo
-                  + (bus) + " Bus2=" + coordinate_t + "-" + toSwitchInfo + (bus)
+                  + bus + " Bus2=" + coordinate_t + "-" + toSwitchInfo + bus
                  + " r0=" + r0.ToString() + " x0=" + x0.ToString() + " r1=" + r1.ToString()
                  + " x1=" + x1.ToString() + "\r\n";
                         }
@@ -754,7 +753,7 @@ namespace FeederAnalysis.Controllers
                         List<Record> sxfmrInfo = fp.GetRecords(
                     $@"select ufid,sxfmrcapacity1,sxfmrcapacity2,sxfmrcapacity3,phase1,phase2,phase3 from public.sxfmr where ufid = {sxfmrId}");
 
-                        if ((sxfmrInfo.Count) != 0)
+                        if (sxfmrInfo.Count != 0)
                         {
 
                             Record sxfmr = sxfmrInfo[0];
@@ -1195,7 +1194,7 @@ namespace FeederAnalysis.Controllers
                         Record dv = r[i];
 
                         ChangedDevice cdv = new ChangedDevice();
-                        cdv.fsc = Convert.ToInt32(dv.values[0]); ;
+                        cdv.fsc = Convert.ToInt32(dv.values[0]);
                         cdv.ufid = Convert.ToInt32(dv.values[1]);
                         cdv.fdr1 = Convert.ToInt32(dv.values[2]);
                         cdv.dir = 99;
@@ -1316,7 +1315,7 @@ namespace FeederAnalysis.Controllers
                         List<Device> device_list = fp.GetDeviceList();
 
                         // 所有隸屬於該饋線端點且不是聯路的設備 --> 所有其他的點都是全黑色
-                        r = fp.GetRecords("select fsc, ufid from public.connectivity where fdr1 = " + (this_feeder_code).ToString());
+                        r = fp.GetRecords("select fsc, ufid from public.connectivity where fdr1 = " + this_feeder_code.ToString());
                         for (int j = 0; j < r.Count; j++)
                         {
                             Record rr = r[j];
